@@ -19,7 +19,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other ? this == other : o == null && !this;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         // The stand-in destroys at once: the object leaves its parent and OnDestroy runs.
         public static void Destroy(Object o)
@@ -191,7 +190,6 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -201,7 +199,6 @@ namespace UnityEngine
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 operator *(Vector3 a, float f) => new(a.x * f, a.y * f, a.z * f);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Quaternion

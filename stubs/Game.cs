@@ -13,7 +13,7 @@ public static class StringExtensionMethods
     public static int GetStableHashCode(this string text) { unchecked { int hash = (int)2166136261; foreach (char c in text) hash = (hash ^ c) * 16777619; return hash; } }
 }
 
-public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } public override string ToString() => $"({x}, {y})"; }
+public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }
 
 public static class Version { public enum Item { Previous = 108, Current = 109 } }
 
