@@ -59,14 +59,13 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, description) { Value = defaultValue };
+            var entry = new ConfigEntry<T>(this, section, key, description); entries.Add(entry); T value = defaultValue;
             if (saved.TryGetValue(section + "." + key, out var text))
-                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch (FormatException) { }
-            entries.Add(entry); Save(); return entry;
+                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch (FormatException) { }
+            entry.Value = value; return entry;
         }
         internal void Save()
         {
-            if (entries.Count == 0) return;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllLines(path, entries.GroupBy(e => e.Section).SelectMany(g => new[] { $"[{g.Key}]" }
                 .Concat(g.SelectMany(e => new[] { "## " + e.Description.Description, $"{e.Key} = {Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture)}" })).Append("")));
