@@ -18,12 +18,12 @@ namespace SmugglersPouch
             return typeof(Inventory).GetMethods().Where(m => m.Name == nameof(Inventory.MoveItemToThis));
         }
 
-        private static bool Prefix(Inventory __instance, Inventory __0, ItemDrop.ItemData __1)
+        private static bool Prefix(Inventory __instance, Inventory __0, ItemDrop.ItemData __1, object[] __args)
         {
             // Allowed unless a pouch moves from another inventory into the local player's
-            // inventory past the limit.
+            // inventory past the limit; the overload with an amount moves only that many.
             bool allowed = __instance == __0 || !Player.m_localPlayer || __instance != Player.m_localPlayer.GetInventory() ||
-                !Storage.IsPouch(__1) || Rules.CanReceive(Storage.Count(__instance), __1.m_stack, false);
+                !Storage.IsPouch(__1) || Rules.CanReceive(Storage.Count(__instance), __args.Length > 2 ? (int)__args[2] : __1.m_stack, false);
             if (!allowed) PouchLimitNotice.Show();
             return allowed;
         }

@@ -95,6 +95,9 @@ public class PluginTests
         // Take all moves everything but the extra pouch.
         bag.MoveAll(chest);
         Assert.Same(mine, Assert.Single(chest.GetAllItems())); Assert.Equal(1, Storage.Count(bag)); Assert.Equal(3, bag.GetItemAt(2, 0).m_stack);
+        // A partial move counts only what moves: one of a pair fits a backpack without a pouch.
+        bag.GetAllItems().Clear(); var pair = World.Pouch(chest); pair.m_stack = 2;
+        bag.MoveItemToThis(chest, pair, 1, 0, 0); Assert.Equal((1, 1), (Storage.Count(bag), pair.m_stack));
     }
 
     [Fact]
