@@ -166,7 +166,7 @@ public sealed class PouchWindow : MonoBehaviour
     }
     internal void Accept()
     {
-        if (!pouchOrAlive()) return;
+        if (!HoldsPouch()) return;
         InventoryGui gui = InventoryGui.instance;
         if (!(DragItem.GetValue(gui) is ItemDrop.ItemData source)) return;
         // Only stacks dragged from the player's own inventory may be packed; Pack removes items
@@ -183,7 +183,7 @@ public sealed class PouchWindow : MonoBehaviour
     {
         // A click arriving in the frame right after a lift ends is ignored, so ending a drag does
         // not start a new lift.
-        if (Time.frameCount <= suppressClick || !pouchOrAlive()) return;
+        if (Time.frameCount <= suppressClick || !HoldsPouch()) return;
         if (e.button == PointerEventData.InputButton.Right)
         {
             ClearNative(); CancelLift();
@@ -196,7 +196,7 @@ public sealed class PouchWindow : MonoBehaviour
 
     internal void BeginLift(PointerEventData e)
     {
-        if (e.button != PointerEventData.InputButton.Left || !pouchOrAlive() || DragItem.GetValue(InventoryGui.instance) != null) return;
+        if (e.button != PointerEventData.InputButton.Left || !HoldsPouch() || DragItem.GetValue(InventoryGui.instance) != null) return;
         if (!Storage.Read(pouch, out ItemDrop.ItemData item) || item == null) return;
         CancelLift();
         lifting = true;
@@ -227,7 +227,7 @@ public sealed class PouchWindow : MonoBehaviour
         if (!lifting) return false;
         // CancelLift clears dragPayload, so it is copied first.
         string id = dragPayload; CancelLift();
-        if (pouchOrAlive() && grid == InventoryGui.instance.m_playerGrid &&
+        if (HoldsPouch() && grid == InventoryGui.instance.m_playerGrid &&
             pouch.m_customData.ContainsKey(Storage.Key) && pouch.m_customData[Storage.Key] == id)
         { message.text = Storage.Unpack(Player.m_localPlayer.GetInventory(), pouch, pos); Draw(); }
         // True is returned even when nothing was unpacked, so the patched native handler still
@@ -239,7 +239,7 @@ public sealed class PouchWindow : MonoBehaviour
         lifting = false; dragPayload = null;
         if (dragIcon) Destroy(dragIcon.gameObject); dragIcon = null;
     }
-    bool pouchOrAlive()
+    bool HoldsPouch()
     {
         return pouch != null && Player.m_localPlayer &&
                Storage.Owned(Player.m_localPlayer.GetInventory(), pouch);
