@@ -115,7 +115,7 @@ static class Storage
     {
         // The transfer is already complete. A debug/notification failure must
         // not make the caller present a rollback for committed state.
-        try { AccessToolsShim.Changed(inv); }
+        try { InventoryAccess.Changed(inv); }
         catch (Exception e) { Plugin.Report("Inventory change notification failed after a committed transfer: " + e); }
     }
 }

@@ -6,7 +6,7 @@ namespace SmugglersPouch
     /// <summary>
     /// Calls Inventory.Changed through reflection, passing false for both of its arguments.
     /// </summary>
-    internal static class AccessToolsShim
+    internal static class InventoryAccess
     {
         private static readonly MethodInfo ChangedMethod =
             AccessTools.Method(typeof(Inventory), "Changed");
