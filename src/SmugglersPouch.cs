@@ -3,7 +3,7 @@ using System.Collections.Generic; using System.IO; using System.Linq; using Syst
 using System.Text.RegularExpressions; using BepInEx; using BepInEx.Configuration; using HarmonyLib; using UnityEngine; using UnityEngine.UI;
 namespace SmugglersPouch {
 internal static class Artwork { internal static Sprite EmptyIcon, LoadedIcon;
- internal static bool IsLoaded(ItemDrop.ItemData item) { return item != null && item.m_customData != null && item.m_customData.ContainsKey("au.quarazo.smugglerspouch.contents.v1"); }
+ internal static bool IsLoaded(ItemDrop.ItemData item) { return item != null && item.m_customData != null && item.m_customData.ContainsKey(Storage.Key); }
  /// <summary>
  /// LoadImage is found by reflection with the (Texture2D, byte[], bool) overload; a failed decode
  /// destroys the texture so nothing half-loaded is kept.
@@ -48,7 +48,7 @@ public sealed class SatchelVisual : MonoBehaviour { ItemDrop drop; ItemStand sta
 [HarmonyPatch(typeof(ItemStand), "CanAttach")] internal static class SatchelStandAllowed { static void Postfix(ItemDrop.ItemData __0, ref bool __result) { if (Storage.IsPouch(__0) && __0.m_dropPrefab.transform.Find("attach")) __result = true; } }
 [HarmonyPatch(typeof(ItemStand), "SetVisualItem")] internal static class SatchelStandOrientation { static void Postfix(ItemStand __instance, int __0, GameObject ___m_visualItem) {
   // Only the pouch prefab hash is repositioned; other stand items keep the game's placement.
-  if (__0 != "SP_SmugglersPouch".GetStableHashCode() || !___m_visualItem) return; var visual = ___m_visualItem.transform;
+  if (__0 != Plugin.PrefabName.GetStableHashCode() || !___m_visualItem) return; var visual = ___m_visualItem.transform;
   visual.position = visual.parent.position;
   visual.rotation = __instance.transform.rotation;
 } }
@@ -58,7 +58,7 @@ internal static class CraftLimitMessage { static readonly FieldInfo RecipeField 
  /// Reports the one-pouch limit only when the selected recipe makes a pouch and the local player
  /// already carries one; every other case keeps the game's own message key.
  /// </summary>
- internal static string Message(InventoryGui gui) { var recipe = RecipeField.GetValue(gui) as Recipe; var player = Player.m_localPlayer; return recipe && recipe.m_item && Storage.IsPouch(recipe.m_item.m_itemData) && player && Storage.Count(player.GetInventory()) > 0 ? "Only one Smuggler's Pouch allowed" : "$inventory_full"; }
+ internal static string Message(InventoryGui gui) { var recipe = RecipeField.GetValue(gui) as Recipe; var player = Player.m_localPlayer; return recipe && recipe.m_item && Storage.IsPouch(recipe.m_item.m_itemData) && player && Storage.Count(player.GetInventory()) > 0 ? PouchLimitNotice.Text : "$inventory_full"; }
  static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) { int replaced = 0; foreach (var instruction in instructions) {
    if (instruction.opcode == OpCodes.Ldstr && (string)instruction.operand == "$inventory_full") {
      // The literal load is reused as ldarg.0 so the InventoryGui instance goes onto the stack and
@@ -114,8 +114,8 @@ internal static class CraftLimitMessage { static readonly FieldInfo RecipeField 
     /// Blocks crafting or spawning a pouch by name into the local player's inventory when the limit
     /// would be exceeded; returning null reads as a failed add.
     /// </summary>
-    static bool Prefix(Inventory __instance, string __0, int __1, ref ItemDrop.ItemData __result) { if (__0 != "SP_SmugglersPouch" || !Player.m_localPlayer || __instance != Player.m_localPlayer.GetInventory() || Rules.CanReceive(Storage.Count(__instance), __1, false)) return true; __result = null; return false; } }
-[BepInPlugin("au.quarazo.smugglerspouch", "Smuggler's Pouch", "0.2.4")]
+    static bool Prefix(Inventory __instance, string __0, int __1, ref ItemDrop.ItemData __result) { if (__0 != Plugin.PrefabName || !Player.m_localPlayer || __instance != Player.m_localPlayer.GetInventory() || Rules.CanReceive(Storage.Count(__instance), __1, false)) return true; __result = null; return false; } }
+[BepInPlugin(Plugin.Id, "Smuggler's Pouch", Plugin.Version)]
 public sealed class Plugin : BaseUnityPlugin { public const string Id = "au.quarazo.smugglerspouch"; public const string Version = "0.2.4";
  internal static Plugin Instance; internal ConfigEntry<int> Capacity; internal ConfigEntry<float> PanelX, PanelY; public const string PrefabName = "SP_SmugglersPouch";
  internal static void Report(string message) { if (Instance) Instance.Logger.LogError(message); }

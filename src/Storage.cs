@@ -18,7 +18,7 @@ static class Storage
     };
 
     internal static bool IsPouch(ItemDrop.ItemData i) =>
-        i != null && i.m_dropPrefab && i.m_dropPrefab.name == "SP_SmugglersPouch";
+        i != null && i.m_dropPrefab && i.m_dropPrefab.name == Plugin.PrefabName;
     internal static string Id(ItemDrop.ItemData i) => i != null && i.m_dropPrefab ? i.m_dropPrefab.name : "";
     internal static bool Allowed(ItemDrop.ItemData i) =>
         i != null && i.m_dropPrefab && i.m_shared != null && !IsPouch(i) && i.m_stack > 0 &&
